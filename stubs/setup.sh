@@ -1,11 +1,23 @@
 #!/usr/bin/env bash
 # Prepares this machine for the agent's build, tests and start: installs the Debian packages that
-# are missing. Idempotent; run as root.
+# are missing, starts CUPS and the label printer device stand-in (a TSPL printer on
+# 127.0.0.1:9100 that writes each job's bytes to a new file in /tmp/label-printer/), adds the raw
+# queue Label58x40 and builds the Windows spooler stand-in where Mono finds it. Idempotent; run
+# as root.
 set -euo pipefail
-packages=(mono-complete xvfb)
+cd "$(dirname "$0")"
+packages=(mono-complete xvfb cups cups-bsd libcups2-dev gcc socat)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}"
 fi
+pgrep -x cupsd >/dev/null || cupsd
+for _ in $(seq 30); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 1; done
+mkdir -p /tmp/label-printer
+pgrep -f "TCP-LISTEN:9100" >/dev/null || setsid socat -u TCP-LISTEN:9100,bind=127.0.0.1,reuseaddr,fork \
+  SYSTEM:'cat > /tmp/label-printer/$(date +%s%N)' </dev/null >/dev/null 2>&1 &
+lpstat -p Label58x40 >/dev/null 2>&1 || lpadmin -p Label58x40 -E -v socket://127.0.0.1:9100
+gcc -shared -fPIC -O2 -o /usr/local/lib/libwinspool.drv.so winspool/winspool.c -lcups
+ldconfig
