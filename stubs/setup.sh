@@ -6,7 +6,7 @@
 # as root.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages=(mono-complete xvfb cups cups-bsd libcups2-dev gcc socat)
+packages=(mono-complete xvfb cups cups-bsd libcups2-dev gcc socat curl)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then
