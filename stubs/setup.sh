@@ -13,11 +13,12 @@ if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}"
 fi
-pgrep -x cupsd >/dev/null || cupsd
+# What runs is asked of the service itself: a killed daemon can stay behind as a zombie.
+lpstat -r 2>/dev/null | grep -q "is running" || cupsd
 for _ in $(seq 30); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 1; done
 mkdir -p /tmp/label-printer
-pgrep -f "TCP-LISTEN:9100" >/dev/null || setsid socat -u TCP-LISTEN:9100,bind=127.0.0.1,reuseaddr,fork \
-  SYSTEM:'cat > /tmp/label-printer/$(date +%s%N)' </dev/null >/dev/null 2>&1 &
+ss -Hltn 'sport = :9100' | grep -q . || start-stop-daemon --start --background --exec /usr/bin/socat -- \
+  -u TCP-LISTEN:9100,bind=127.0.0.1,reuseaddr,fork SYSTEM:'cat > /tmp/label-printer/$(date +%s%N)'
 lpstat -p Label58x40 >/dev/null 2>&1 || lpadmin -p Label58x40 -E -v socket://127.0.0.1:9100
 gcc -shared -fPIC -O2 -o /usr/local/lib/libwinspool.drv.so winspool/winspool.c -lcups
 ldconfig
