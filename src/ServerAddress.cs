@@ -11,7 +11,7 @@ public static class ServerAddress
         var value = text.Trim();
         if (!value.Contains("://")) value = "https://" + value;
         value = value.TrimEnd('/');
-        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) || uri.Host.Length == 0)
+        if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
             throw new ArgumentException("Неверный адрес сервера: " + text);
         return value;
     }
