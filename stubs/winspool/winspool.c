@@ -11,7 +11,7 @@
 #include <stdlib.h>
 #include <string.h>
 
-typedef struct { char name[256]; int job; } printer_t;
+typedef struct { char name[256]; } printer_t;
 typedef struct { const uint16_t *name, *output, *type; } doc_info_1;
 
 enum { PAUSED = 0x1, ERROR = 0x2, PAPER_JAM = 0x8, OUT_OF_PAPER = 0x10, OFFLINE = 0x80 };
@@ -77,10 +77,10 @@ int StartDocPrinter(printer_t *p, int level, const doc_info_1 *doc)
     char title[512];
     if (level != 1) return fail(EINVAL);
     to_utf8(doc->name, title, sizeof title);
-    p->job = cupsCreateJob(CUPS_HTTP_DEFAULT, p->name, title, 0, NULL);
-    if (p->job == 0) return fail(EIO);
-    if (cupsStartDocument(CUPS_HTTP_DEFAULT, p->name, p->job, title, CUPS_FORMAT_RAW, 1) != HTTP_STATUS_CONTINUE) return fail(EIO);
-    return p->job;
+    int job = cupsCreateJob(CUPS_HTTP_DEFAULT, p->name, title, 0, NULL);
+    if (job == 0) return fail(EIO);
+    if (cupsStartDocument(CUPS_HTTP_DEFAULT, p->name, job, title, CUPS_FORMAT_RAW, 1) != HTTP_STATUS_CONTINUE) return fail(EIO);
+    return job;
 }
 
 int WritePrinter(printer_t *p, const char *bytes, int length, int *written)
