@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Jalbevia.Print.Core;
@@ -150,6 +152,27 @@ public class WorkerTests : IDisposable
         Assert.Empty(journal.Pending());
         Assert.Equal("claimed", requeued.Status);
         Assert.Empty(Device.Files().Except(before));
+    }
+
+    [Fact]
+    public void ServerTimeoutDoesNotEndTheLoop()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            Enroll("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, key);
+            var job = server.Queue(Tspl("PRINT 1\r\n"));
+            using var worker = new Worker(store);
+            // The 90-second client timeout, shortened so that the silent server makes it run out.
+            var client = (HttpClient)typeof(Worker).GetField("client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(worker)!;
+            client.Timeout = TimeSpan.FromSeconds(1);
+            worker.Start();
+            Until(() => worker.Status.StartsWith("Нет связи / ошибка: "));
+            Enroll(address, key);
+            Until(() => job.Status == "done");
+        }
+        finally { silent.Stop(); }
     }
 
     [Fact]
